@@ -408,6 +408,8 @@ namespace Mapper
                 double max_n = 0.0;
                 for (int j = 0; j < k; j++)
                 {
+                    if (breakflag)
+                        return;
                     etamap[i, j] = best_at_all[i][j].getEta();
                     currentmap[i, j] = best_at_all[i][j].getIg();
                     pvmap[i, j] = best_at_all[i][j].getPv();
@@ -424,8 +426,6 @@ namespace Mapper
                         max_eta = best_at_all[i][j].getT();
                         max_n = best_at_all[i][j].getN();
                     }
-                    if (breakflag)
-                        return;
                 }
                 max_at_all[1, i] = max_eta;
                 max_at_all[0, i] = max_n;

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Mapper;
 using Xunit;
 
@@ -92,6 +93,33 @@ namespace Mapper.Tests
                 }
             }
             Assert.True(chosen > 0);
+        }
+
+        [Fact]
+        public void breakCalcEndsTheRunWithoutException()
+        {
+            // As MainWindow: calc on its own thread, then cancel_Click calls breakCalc.
+            GenMap gen = defaultMap(GenMap.modus.maxeta, 50, 50);
+            Exception error = null;
+            Thread calc = new Thread(() =>
+            {
+                try
+                {
+                    gen.calc();
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            calc.Start();
+            Thread.Sleep(200);
+            gen.breakCalc();
+            calc.Join();
+
+            Assert.Null(error);
+            Assert.False(gen.isStarted());
+            Assert.False(gen.isFinished());
         }
     }
 }
