@@ -491,9 +491,8 @@ namespace Mapper
 
         private double calcTorque(double id, double iq, double omagem, double pfe, double pfric)
         {
-            // np / 2 is integer division on a short, so an odd pole count loses half a pole pair.
-            double torque_pm = 1.5 * (np / 2) * iq * psipm;
-            double torque_rel = 1.5 * (np / 2) * iq * id * (ld - lq);
+            double torque_pm = 1.5 * (np / 2.0) * iq * psipm;
+            double torque_rel = 1.5 * (np / 2.0) * iq * id * (ld - lq);
             // Loss power divided by mechanical speed is subtracted as a braking torque.
             double torque_ges = (torque_pm + torque_rel) - (pfric + pfe) / omagem;
             return torque_ges;

@@ -121,5 +121,18 @@ namespace Mapper.Tests
             Assert.False(gen.isStarted());
             Assert.False(gen.isFinished());
         }
+
+        [Fact]
+        public void oddPoleCountKeepsHalfAPolePair()
+        {
+            GenMap three = defaultMap(GenMap.modus.maxeta, 4, 4);
+            GenMap six = defaultMap(GenMap.modus.maxeta, 4, 4);
+            three.setNp((short)3);
+            six.setNp((short)6);
+            three.calc();
+            six.calc();
+
+            Assert.Equal(six.getTmax() / 2.0, three.getTmax(), 9);
+        }
     }
 }
