@@ -20,8 +20,8 @@ namespace Mapper
         private static Assembly ResolveAssembly(object sender, ResolveEventArgs args)
         {
             Assembly executing = Assembly.GetExecutingAssembly();
-            // The display name starts with the simple name before the first comma.
-            string name = args.Name.Substring(0, args.Name.IndexOf(',')) + ".dll";
+            // The display name starts with the simple name before the first comma, if it has one.
+            string name = args.Name.Split(',')[0] + ".dll";
             string resourceName = executing.GetManifestResourceNames().FirstOrDefault(s => s.EndsWith(name));
             if (resourceName == null)
                 return null;

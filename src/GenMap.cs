@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Threading;
 using System.Linq;
 namespace Mapper
 {
@@ -41,7 +42,7 @@ namespace Mapper
         }
         public double[] getNlist()
         {
-            if (nlist != null)
+            if (nlist_int != null)
             {
                 return nlist_int.ToArray(); 
             }
@@ -52,7 +53,7 @@ namespace Mapper
         }
         public double[] getTlist()
         {
-            if (tlist != null)
+            if (tlist_int != null)
             {
                 return tlist_int.ToArray();
             }
@@ -373,7 +374,7 @@ namespace Mapper
                 }
                 // Each worker writes only its own row, so the jagged array needs no locking.
                 best_at_all[nindex] = as_at_n;
-                index++;
+                Interlocked.Increment(ref index);
             });
 
             saveMaps();
@@ -429,7 +430,7 @@ namespace Mapper
                 }
                 max_at_all[1, i] = max_eta;
                 max_at_all[0, i] = max_n;
-                index++;
+                Interlocked.Increment(ref index);
             });
         }
 
@@ -485,7 +486,7 @@ namespace Mapper
                         return;
 
                 }
-                index++;
+                Interlocked.Increment(ref index);
             });
         }
 

@@ -16,7 +16,6 @@ namespace Mapper
         /// </summary>
         private void Window_Closed(object sender, System.EventArgs e)
         {
-            Close();
         }
 
         private void Mailto_RequestNavigate(object sender, RequestNavigateEventArgs e)

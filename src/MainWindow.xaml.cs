@@ -227,6 +227,7 @@ namespace Mapper
                 // The calculation runs on its own thread; the DispatcherTimer polls it from the UI
                 // thread every 100 ms instead of taking callbacks.
                 calc = new Thread(gen.calc);
+                calc.IsBackground = true;
                 calc.Start();
 
                 dt = new DispatcherTimer();
@@ -409,10 +410,18 @@ namespace Mapper
                 XmlReaderSettings settings = new XmlReaderSettings();
                 settings.IgnoreComments = true;
                 settings.ValidationType = ValidationType.DTD;
-                XmlReader reader = XmlReader.Create(dia.FileName, settings);
-
-                doc.Load(reader);
-                reader.Close();
+                using (XmlReader reader = XmlReader.Create(dia.FileName, settings))
+                {
+                    try
+                    {
+                        doc.Load(reader);
+                    }
+                    catch (XmlException ex)
+                    {
+                        System.Windows.MessageBox.Show(ex.Message);
+                        return;
+                    }
+                }
                 // Children are matched by position, not by name: the file must list them in the
                 // order of elements, and each must have the attributes in the written order.
                 XmlNodeList nl = doc.GetElementsByTagName("MAPPER").Item(0).ChildNodes;
@@ -442,6 +451,7 @@ namespace Mapper
                 }
 
                 //alles resetten :)
+                cancel_Click(sender, e);
                 gen = new GenMap();
                 mapPlot.Model = clearPlot("", "speed [1/min]", "torque [Nm]");
                 progress.Value = 0;

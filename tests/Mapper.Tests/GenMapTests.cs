@@ -114,6 +114,9 @@ namespace Mapper.Tests
             });
             calc.Start();
             Thread.Sleep(200);
+            // The lists are read while the sweep still runs, before they are interpolated.
+            Assert.Equal(2, gen.getNlist().Length);
+            Assert.Equal(2, gen.getTlist().Length);
             gen.breakCalc();
             calc.Join();
 
