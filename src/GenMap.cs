@@ -405,7 +405,7 @@ namespace Mapper
 
             Parallel.For(0, n, i =>
             {
-                double max_eta = 0.0;
+                double max_t = 0.0;
                 double max_n = 0.0;
                 for (int j = 0; j < k; j++)
                 {
@@ -420,15 +420,14 @@ namespace Mapper
                     voltagemap[i, j] = best_at_all[i][j].getUll();
                     support[0, i * k + j] = best_at_all[i][j].getN();
                     support[1, i * k + j] = best_at_all[i][j].getT();
-                    // Despite the name, max_eta tracks the largest reachable torque at this speed
-                    // and max_n its speed.
-                    if (best_at_all[i][j].getT() > max_eta)
+                    // max_t tracks the largest reachable torque at this speed and max_n its speed.
+                    if (best_at_all[i][j].getT() > max_t)
                     {
-                        max_eta = best_at_all[i][j].getT();
+                        max_t = best_at_all[i][j].getT();
                         max_n = best_at_all[i][j].getN();
                     }
                 }
-                max_at_all[1, i] = max_eta;
+                max_at_all[1, i] = max_t;
                 max_at_all[0, i] = max_n;
                 Interlocked.Increment(ref index);
             });
@@ -490,12 +489,12 @@ namespace Mapper
             });
         }
 
-        private double calcTorque(double id, double iq, double omagem, double pfe, double pfric)
+        private double calcTorque(double id, double iq, double omegam, double pfe, double pfric)
         {
             double torque_pm = 1.5 * (np / 2.0) * iq * psipm;
             double torque_rel = 1.5 * (np / 2.0) * iq * id * (ld - lq);
             // Loss power divided by mechanical speed is subtracted as a braking torque.
-            double torque_ges = (torque_pm + torque_rel) - (pfric + pfe) / omagem;
+            double torque_ges = (torque_pm + torque_rel) - (pfric + pfe) / omegam;
             return torque_ges;
         }
 

@@ -56,9 +56,9 @@ namespace Mapper
                         // Torque limit at xval, taken linearly between limit points k and k+1.
                         // xylimit is indexed by the same k as the x grid, so it needs at least
                         // x.Count points.
-                        double xdiffg = xylimit[1, k + 1] - xylimit[1, k];
-                        double ydiffg = xylimit[0, k] - xylimit[0, k + 1];
-                        double uppTlimit = xdiffg / ydiffg * (xylimit[0, k] - xval) + xylimit[1, k];
+                        double ydiffg = xylimit[1, k + 1] - xylimit[1, k];
+                        double xdiffg = xylimit[0, k] - xylimit[0, k + 1];
+                        double uppTlimit = ydiffg / xdiffg * (xylimit[0, k] - xval) + xylimit[1, k];
 
                         double[] data = {z[k + 1, j + 1], z[k, j + 1], z[k + 1, j], z[k, j] };
                         double[] fracs = { frac4, frac3, frac2, frac1 };
