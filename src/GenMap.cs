@@ -344,16 +344,14 @@ namespace Mapper
                             var query = from o in as_t
                                         orderby o.getIg()
                                         select o;
-                            List<OneWorkpoint> sorted = query.ToList();
-                            as_at_n[tindex] = sorted.First();
+                            as_at_n[tindex] = query.First();
                         }
                         if (mod == modus.maxeta)
                         {
                             var query = from o in as_t
                                         orderby o.getEta()
                                         select o;
-                            List<OneWorkpoint> sorted = query.ToList();
-                            as_at_n[tindex] = sorted.Last();
+                            as_at_n[tindex] = query.Last();
                         }
                         if (mod == modus.constgamma)
                         {

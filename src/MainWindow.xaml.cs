@@ -69,9 +69,9 @@ namespace Mapper
             lca.LowColor = OxyColor.FromArgb(0, 255, 255, 255);
             // Cells outside the colour range are drawn with the fully transparent Low/High
             // colours, so the range must come from the data itself.
-            lca.Minimum = (double)data.Min2D(false);
+            lca.Minimum = data.Min2D(false);
             lca.HighColor = OxyColor.FromArgb(0, 255, 255, 255);
-            lca.Maximum = (double)data.Max2D();
+            lca.Maximum = data.Max2D();
             lca.InvalidNumberColor = OxyColor.FromArgb(0, 255, 255, 255);
             lca.Position = AxisPosition.Right;
             OxyPalette pal = OxyPalettes.Jet((int)levels.Value);
@@ -145,7 +145,7 @@ namespace Mapper
             // Closes the limit curve: down from its last speed to 1% of the torque limit, across
             // to 1% of max speed, then up to the first torque value. Last() throws if every point
             // was skipped.
-            ls.Points.Add(new DataPoint((ls.Points as IEnumerable<DataPoint>).Last().X, gen.getTmax() * 0.01));
+            ls.Points.Add(new DataPoint(ls.Points.Last().X, gen.getTmax() * 0.01));
             ls.Points.Add(new DataPoint(gen.getNmax() * 0.01, gen.getTmax() * 0.01));
             ls.Points.Add(new DataPoint(gen.getNmax() * 0.01, max[1, 0]));
 
@@ -328,7 +328,7 @@ namespace Mapper
         {
             // Replots only when a finished result exists; while computing, this control is
             // disabled anyway.
-            if (((double?)levels.Value > 0) && (levels.Value != null) && (gen != null))
+            if ((levels.Value > 0) && (levels.Value != null) && (gen != null))
             {
                 if (gen.isReady() == true)
                 {
