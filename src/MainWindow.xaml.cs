@@ -255,8 +255,8 @@ namespace Mapper
 
             if (gen.isFinished() == true)
             {
-                // The map is plotted before Resultreaded, which presumably resets the finished
-                // state checked in Button_Click.
+                // The map is plotted before Resultreaded resets the finished state checked in
+                // Button_Click.
                 plotMap();
                 dt.Stop();
                 gen.Resultreaded();
